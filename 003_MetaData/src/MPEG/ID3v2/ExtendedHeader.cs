@@ -1,0 +1,44 @@
+using System;
+
+namespace MetaData.MPEG.ID3v2
+{
+    /// <summary>
+    /// Implements an ID3v2 extended header
+    /// </summary>
+    internal class ExtendedHeader
+    {
+        private uint size;
+
+        /// <summary>
+        /// Gets the size of the extended header.
+        /// The presence and contents of this header 
+        /// are stilled yet unsupported, but the size is read
+        /// so the header is passed.
+        /// </summary>
+        internal uint Size
+        {
+            get
+            {
+                return size;
+            }
+        }
+
+        /// <summary>
+        /// Reads the 6-byte start of the extended header, then skips the data length stored in it.
+        /// Size then counts the whole header: data plus those 6 bytes.
+        /// </summary>
+        internal void Read(AudioFileInfo file, int version)
+        {
+            byte[] buffer = file.Buffer;
+            if (!file.ReadBlock(6) && file.BufferLen != 6)
+            {
+                throw new Exception("Cannot read the ID3v2 extended header!");
+            }
+
+            //data length of the extended header
+            size = Utils.DecodeSynchedInt(buffer, 0, 4, version);
+            file.Seek(size, System.IO.SeekOrigin.Current);
+            size += 6;
+        }
+    }
+}
