@@ -19,7 +19,8 @@ namespace MetaData.MPEG
             : base(file)
         {
             // ReadID3v1 restores the position it found, and FindID3v2 seeks to 0 itself, so the
-            // order of these reads only matters for ReadAudioProperties, which also starts at 0.
+            // order of these reads only matters for ReadAudioProperties, which starts after the
+            // ID3v2 tag.
             ReadID3v1();
             ReadID3v2();
             ReadAudioProperties();
@@ -452,7 +453,8 @@ namespace MetaData.MPEG
             MPEGHeader header = new MPEGHeader();
             int frameIndex = 0;
             SavePos();
-            Seek(0);
+            // Text frames hold bytes such as the UTF-16 mark FF FE that pass for a frame header.
+            Seek(hasV2Tag ? id3v2Offset + id3v2Tag.OriginalSize : 0);
 
             while (!header.IsValid() && ReadBlock())
             {
@@ -548,10 +550,11 @@ namespace MetaData.MPEG
                 }
 
                 // Inverts frame length = coefficient * bitrate * 1000 / frequency, with
-                // coefficient 12 or 144. For example, 417 bytes per frame at 44100 Hz with 144
-                // gives 417*44100/144000 = 127.
+                // coefficient 12, 144, or 72 for the half-length Layer III frames of MPEG 2 and
+                // 2.5. For example, 417 bytes per frame at 44100 Hz with 144 gives
+                // 417*44100/144000 = 127.
                 rate = (int)(fps * header.Frequency / (1000.0 *
-                    (header.LayerIndex == 0x3 ? 12.0 : 144.0)));
+                    (header.LayerIndex == 0x3 ? 12.0 : header.LayerIndex == 0x1 && header.VersionIndex != 0x3 ? 72.0 : 144.0)));
 
             }
             else

@@ -32,7 +32,7 @@ namespace MetaData.MPEG
         /// by IsValid.
         /// </summary>
         static readonly int[][] frequencyTable ={
-                                            new int[]{32000, 16000, 8000},
+                                            new int[]{11025, 12000, 8000},
                                             new int[3],
                                             new int[]{22050, 24000, 16000 },
                                             new int[]{44100, 48000, 32000 }

@@ -108,6 +108,9 @@ namespace MetaData.MPEG.ID3v2.Frames
 					stream.WriteByte(0);
 					stream.WriteByte(0);
 				}
+				// encoding 1 is UTF-16 with a byte order mark before each string
+				var bom = writer.GetPreamble();
+				stream.Write(bom, 0, bom.Length);
 				if (s != null)
 				{
 					var bdata = writer.GetBytes(s.Replace("\r\n", "\n"));

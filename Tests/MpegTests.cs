@@ -1,0 +1,192 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using MetaData;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// MP3 files: none.mp3 is CBR 32 kbps 44100 Hz stereo audio, both.mp3 the same audio with an
+	/// ID3v2 and a different ID3v1 tag, vbr.mp3 a VBR file with a Xing header.
+	/// </summary>
+	public class MpegTests
+	{
+		internal static string Copy(string name)
+		{
+			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + Path.GetExtension(name));
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name), path);
+			return path;
+		}
+
+		static byte[] Data(string name)
+		{
+			return File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name));
+		}
+
+		static byte[] Last128(string file)
+		{
+			byte[] data = File.ReadAllBytes(file);
+			return data.Skip(data.Length - 128).ToArray();
+		}
+
+		/// <summary>
+		/// none.mp3 followed by the given ID3v1 block.
+		/// </summary>
+		static AudioFileInfo WithID3v1(byte[] block)
+		{
+			string path = Copy("none.mp3");
+			File.WriteAllBytes(path, Data("none.mp3").Concat(block).ToArray());
+			return FileInfoFactory.CreateInfo(path);
+		}
+
+		[Fact]
+		public void ReadsID3v2FirstAndID3v1WithoutIt()
+		{
+			using (var info = FileInfoFactory.CreateInfo(Copy("both.mp3")))
+			{
+				Assert.Equal(new object[] { "V2 Artist", "V2 Album", "V2 Title", 2002, 5, "Pop", "v2 comment" },
+					new object[] { info.Artist, info.Album, info.Title, info.Year, info.TrackNumber, info.Genre, info.Comment });
+			}
+			using (var info = WithID3v1(Last128(Copy("both.mp3"))))
+			{
+				Assert.Equal(new object[] { "V1 Artist", "V1 Album", "V1 Title", 2001, 3, "Jazz", "v1 comment", -1, "" },
+					new object[] { info.Artist, info.Album, info.Title, info.Year, info.TrackNumber, info.Genre, info.Comment, info.BPM, info.Lyrics });
+			}
+		}
+
+		[Fact]
+		public void ReadsCbrAndXingVbrAudioProperties()
+		{
+			using (var info = FileInfoFactory.CreateInfo(Copy("both.mp3")))
+			{
+				Assert.Equal(new object[] { 32, 2, 44100, false }, new object[] { info.BitRate, info.Channels, info.SampleRate, info.IsVBR });
+			}
+			using (var info = FileInfoFactory.CreateInfo(Copy("vbr.mp3")))
+			{
+				Assert.True(info.IsVBR);
+				Assert.InRange(info.BitRate, 40, 56);
+				Assert.Equal(44100, info.SampleRate);
+			}
+		}
+
+		[Fact]
+		public void SavesTagsAndKeepsAudio()
+		{
+			string path = Copy("none.mp3");
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				info.Artist = "Artist"; info.Album = "Album"; info.Title = "Title"; info.Year = 2024; info.TrackNumber = 9;
+				info.BPM = 120; info.Genre = "Blues"; info.Comment = "Comment"; info.Lyrics = "Lyrics";
+				info.SaveMetaData();
+			}
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(new object[] { "Artist", "Album", "Title", 2024, 9, 120, "Blues", "Comment", "Lyrics" },
+					new object[] { info.Artist, info.Album, info.Title, info.Year, info.TrackNumber, info.BPM, info.Genre, info.Comment, info.Lyrics });
+				// the UTF-16 text frames are not taken for the first audio frame
+				Assert.Equal(new object[] { 32, 44100 }, new object[] { info.BitRate, info.SampleRate });
+			}
+			byte[] saved = File.ReadAllBytes(path), audio = Data("none.mp3");
+			Assert.Equal("ID3\u0003", Encoding.ASCII.GetString(saved, 0, 4));
+			int v2Size = (saved[6] << 21) | (saved[7] << 14) | (saved[8] << 7) | saved[9];
+			Assert.Equal(audio, saved.Skip(10 + v2Size).Take(audio.Length).ToArray());
+			Assert.Equal(10 + v2Size + audio.Length + 128, saved.Length);
+			Assert.Equal("TAG", Encoding.ASCII.GetString(saved, saved.Length - 128, 3));
+			// UTF-16 text (encoding 1) starts with a byte order mark, so other readers read it right
+			int artist = Encoding.ASCII.GetString(saved).IndexOf("TPE1");
+			Assert.Equal(new byte[] { 1, 0xff, 0xfe, (byte)'A', 0 }, saved.Skip(artist + 10).Take(5).ToArray());
+		}
+
+		[Fact]
+		public void StripsBothTags()
+		{
+			string path = Copy("both.mp3");
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				info.StripMetaData();
+			}
+			Assert.Equal(Data("none.mp3"), File.ReadAllBytes(path));
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal("", info.Title);
+			}
+		}
+
+		[Fact]
+		public void ChoosesTheReaderByExtension()
+		{
+			string path = Copy("none.mp3");
+			File.Move(path, path + ".MP3");
+			using (var info = FileInfoFactory.CreateInfo(path + ".MP3"))
+			{
+				Assert.Equal(44100, info.SampleRate);
+			}
+			Assert.Null(FileInfoFactory.CreateInfo("song.wav"));
+		}
+
+		[Fact]
+		public void ReadsID3v1BlockRules()
+		{
+			byte[] block = Last128(Copy("both.mp3"));
+			// a comment of 30 characters leaves no room for a track number
+			for (int i = 97; i < 127; i++)
+				block[i] = (byte)'c';
+			block[127] = 200;
+			using (var info = WithID3v1(block))
+			{
+				Assert.Equal(new string('c', 30), info.Comment);
+				Assert.Equal(-1, info.TrackNumber);
+				Assert.Equal("", info.Genre);
+			}
+		}
+
+		[Fact]
+		public void WritesID3v1BlockRules()
+		{
+			string path = Copy("none.mp3");
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				info.Title = new string('t', 40);
+				info.Genre = "jazz";
+				info.TrackNumber = 12;
+				info.SaveMetaData();
+			}
+			byte[] block = Last128(path);
+			Assert.Equal(new string('t', 30), Encoding.ASCII.GetString(block, 3, 30));
+			Assert.Equal(new byte[] { 0, 12, 8 }, block.Skip(125).ToArray());
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				info.Genre = "Made Up";
+				info.SaveMetaData();
+			}
+			Assert.Equal(255, Last128(path)[127]);
+		}
+
+		/// <summary>
+		/// Single frame headers with Layer III, 8 kbps and mono: MPEG 2.5 at 11025 Hz, and MPEG 2
+		/// at 22050 Hz with a Xing header of 10 frames in 7200 bytes (720 bytes a frame).
+		/// </summary>
+		[Fact]
+		public void ReadsMpeg2And25Headers()
+		{
+			string path = Copy("none.mp3");
+			File.WriteAllBytes(path, new byte[] { 0xff, 0xe3, 0x10, 0xc0 }.Concat(new byte[400]).ToArray());
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(new object[] { 11025, 1, 8 }, new object[] { info.SampleRate, info.Channels, info.BitRate });
+			}
+			byte[] data = new byte[7200];
+			new byte[] { 0xff, 0xf3, 0x10, 0xc0 }.CopyTo(data, 0);
+			Encoding.ASCII.GetBytes("Xing").CopyTo(data, 13);
+			data[20] = 1;
+			data[24] = 10;
+			File.WriteAllBytes(path, data);
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(new object[] { 22050, true, 220 }, new object[] { info.SampleRate, info.IsVBR, info.BitRate });
+			}
+		}
+	}
+}
