@@ -274,8 +274,8 @@ namespace info.daldelin.Update
 					info.Build = val;
 				info.Update = (info.Version > data.Version || 
 				               info.Version == data.Version && info.Revision > data.Revision ||
-				               info.Revision == data.Revision && info.Release > data.Release ||
-				               info.Release == data.Release && info.Build > data.Build) &&
+				               info.Version == data.Version && info.Revision == data.Revision && info.Release > data.Release ||
+				               info.Version == data.Version && info.Revision == data.Revision && info.Release == data.Release && info.Build > data.Build) &&
 				               CheckIgnore(info);
 				return;
 			}
@@ -316,8 +316,8 @@ namespace info.daldelin.Update
 					int ignoreBuild = Convert.ToInt32(key.GetValue("IgnoreBuild", 0));
 					update = info.Version > ignoreVersion ||
 				             info.Version == ignoreVersion && info.Revision > ignoreRevision ||
-				             info.Revision == ignoreRevision && info.Release > ignoreRelease ||
-				             info.Release == ignoreRelease && info.Build > ignoreBuild;
+				             info.Version == ignoreVersion && info.Revision == ignoreRevision && info.Release > ignoreRelease ||
+				             info.Version == ignoreVersion && info.Revision == ignoreRevision && info.Release == ignoreRelease && info.Build > ignoreBuild;
 				}
 			}
 			finally {
