@@ -13,16 +13,24 @@ namespace Tests
 	/// </summary>
 	public class MpegTests
 	{
+		static string DataPath(string name)
+		{
+			return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
+		}
+
+		/// <summary>
+		/// A copy of a test data file in the temporary folder, with the same extension.
+		/// </summary>
 		internal static string Copy(string name)
 		{
 			string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + Path.GetExtension(name));
-			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name), path);
+			File.Copy(DataPath(name), path);
 			return path;
 		}
 
-		static byte[] Data(string name)
+		internal static byte[] Data(string name)
 		{
-			return File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name));
+			return File.ReadAllBytes(DataPath(name));
 		}
 
 		static byte[] Last128(string file)

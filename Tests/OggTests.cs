@@ -111,7 +111,7 @@ namespace Tests
 				info.Title = "Title";
 				info.SaveMetaData();
 			}
-			Assert.Equal(File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "none.mp3")), File.ReadAllBytes(path + ".ogg"));
+			Assert.Equal(MpegTests.Data("none.mp3"), File.ReadAllBytes(path + ".ogg"));
 		}
 	}
 }
