@@ -63,7 +63,12 @@ namespace info.daldelin.Update
 		
 		void btVisitWebSite_Click(object sender, EventArgs e)
 		{
-			System.Diagnostics.Process.Start(data.HomePage);
+			try {
+				System.Diagnostics.Process.Start(data.HomePage);
+			} catch (System.ComponentModel.Win32Exception) {
+				// Mono on Linux cannot shell-execute a URL; xdg-open hands it to the user's browser.
+				System.Diagnostics.Process.Start("xdg-open", data.HomePage);
+			}
 			Close();
 		}
 		
