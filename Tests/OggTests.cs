@@ -71,14 +71,14 @@ namespace Tests
 			string comment = new string('c', 70000);
 			using (var info = FileInfoFactory.CreateInfo(path))
 			{
-				info.Artist = "New Artist";
+				info.Artist = "Björk Guðmundsdóttir";
 				info.Year = 2024;
 				info.Comment = comment;
 				info.SaveMetaData();
 			}
 			using (var info = FileInfoFactory.CreateInfo(path))
 			{
-				Assert.Equal(new object[] { "New Artist", 2024, comment, "Ogg Title", 22050 },
+				Assert.Equal(new object[] { "Björk Guðmundsdóttir", 2024, comment, "Ogg Title", 22050 },
 					new object[] { info.Artist, info.Year, info.Comment, info.Title, info.SampleRate });
 			}
 			AssertPagesInSequence(path);

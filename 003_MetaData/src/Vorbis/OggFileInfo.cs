@@ -194,8 +194,9 @@ namespace MetaData.Vorbis
 
 				// split by '='
 				for (int i = 0; i < vc.comments; i++) {
-					var s1 = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(data));
-					s1 = Encoding.UTF8.GetString(Encoding.GetEncoding(1252).GetBytes(s1));
+					var bytes = new byte[Marshal.ReadInt32(vc.comment_lengths, i * 4)];
+					Marshal.Copy(Marshal.ReadIntPtr(data), bytes, 0, bytes.Length);
+					var s1 = Encoding.UTF8.GetString(bytes);
 					var parts = s1.Split(new[] { '=' }, 2);
 					if (parts.Length == 2)
 						comments[parts[0].ToUpper()] = parts[1];
