@@ -55,15 +55,18 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ListsExpandedNodesInDisplayOrder()
+		public void ListsExpandedNodesInDisplayOrderAndKeepsTheSelection()
 		{
 			var a2 = new Node("a2", new Node("a21"));
 			var a = new Node("a", new Node("a1"), a2);
 			a.Expanded = a2.Expanded = true;
-			var tree = Create(a, new Node("b", new Node("b1")));
+			var b = new Node("b", new Node("b1"));
+			var tree = Create(a, b);
 			Assert.Equal("a:1 a1:2 a2:2 a21:3 b:1", List(tree));
+			tree.SelectedNode = b;
 			tree.Collapse(a);
 			Assert.Equal("a:1 b:1", List(tree));
+			Assert.Same(b, tree.SelectedNode);
 		}
 
 		[Fact]

@@ -88,7 +88,11 @@ namespace Daldelin.Forms.FastTree
 
 		public void ReloadData()
 		{
+			// The selection follows its node to the node's new row, or is -1 once it is hidden.
+			var selected = this.SelectedNode;
 			this.InitNodes();
+			if (selected != null)
+				this.selectedNode = Array.IndexOf(this.nodeList, selected);
 			this.maxRowWidth = 0;
 			this.pnBottom.Visible = false;
 			this.scrollHoriz.Value = 0;
@@ -234,7 +238,9 @@ namespace Daldelin.Forms.FastTree
 				this.typedText = "";
 			this.lastKeyPress = now;
 
-			this.typedText += e.KeyChar;
+			this.typedText += char.ToLower(e.KeyChar);
+			if (this.nodeList == null)
+				return;
 			foreach (var node in this.nodeList)
 			{
 				// Only nodes in nodeList are searched, first match in display order, against the

@@ -12,6 +12,12 @@ namespace Daldelin.Forms.FastTree
 		{
 			if (disposing && (this.components != null))
 				this.components.Dispose();
+			if (disposing)
+			{
+				this.linesPen.Dispose();
+				this.imgPlus.Dispose();
+				this.imgMinus.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 

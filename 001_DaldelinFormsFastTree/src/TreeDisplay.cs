@@ -27,10 +27,14 @@ namespace Daldelin.Forms.FastTree
 			this.InitializeComponent();
 			this.linesPen = new Pen(Color.Silver, 1);
 			this.linesPen.DashStyle = DashStyle.Dot;
+			// Both are copied, since an image read from a stream needs that stream open for its
+			// lifetime.
 			using (var img = a.GetManifestResourceStream("Daldelin.Forms.FastTree.Resources.plus.bmp"))
-				this.imgPlus = Image.FromStream(img);
+			using (var loaded = Image.FromStream(img))
+				this.imgPlus = new Bitmap(loaded);
 			using (var img = a.GetManifestResourceStream("Daldelin.Forms.FastTree.Resources.minus.bmp"))
-				this.imgMinus = Image.FromStream(img);
+			using (var loaded = Image.FromStream(img))
+				this.imgMinus = new Bitmap(loaded);
 			this.SetStyle(ControlStyles.AllPaintingInWmPaint, true);
 			this.SetStyle(ControlStyles.UserPaint, true);
 			this.SetStyle(ControlStyles.Opaque, true);
