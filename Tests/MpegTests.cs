@@ -49,6 +49,43 @@ namespace Tests
 			return FileInfoFactory.CreateInfo(path);
 		}
 
+		/// <summary>
+		/// A copy of none.mp3 with the given bytes in front.
+		/// </summary>
+		static string Before(params byte[][] parts)
+		{
+			string path = Copy("none.mp3");
+			File.WriteAllBytes(path, parts.SelectMany(p => p).Concat(Data("none.mp3")).ToArray());
+			return path;
+		}
+
+		/// <summary>
+		/// An ID3v2 tag of the given version and header flags; a body under 16 KiB reads the same
+		/// in every version.
+		/// </summary>
+		static byte[] ID3v2(int version, byte flags, params byte[][] body)
+		{
+			byte[] data = body.SelectMany(b => b).ToArray();
+			return new byte[] { 0x49, 0x44, 0x33, (byte)version, 0, flags, 0, 0, (byte)(data.Length >> 7), (byte)(data.Length & 0x7f) }
+				.Concat(data).ToArray();
+		}
+
+		/// <summary>
+		/// A version 2.3 or 2.4 frame of under 128 bytes with the given second flags byte.
+		/// </summary>
+		static byte[] Frame(string id, byte flags, params byte[] content)
+		{
+			return Encoding.ASCII.GetBytes(id).Concat(new byte[] { 0, 0, 0, (byte)content.Length, 0, flags }).Concat(content).ToArray();
+		}
+
+		/// <summary>
+		/// Text in encoding 0, ISO-8859-1.
+		/// </summary>
+		static byte[] Latin1(string text)
+		{
+			return new byte[] { 0 }.Concat(Encoding.ASCII.GetBytes(text)).ToArray();
+		}
+
 		[Fact]
 		public void ReadsID3v2FirstAndID3v1WithoutIt()
 		{
@@ -194,6 +231,122 @@ namespace Tests
 			using (var info = FileInfoFactory.CreateInfo(path))
 			{
 				Assert.Equal(new object[] { 22050, true, 220 }, new object[] { info.SampleRate, info.IsVBR, info.BitRate });
+			}
+		}
+
+		[Fact]
+		public void ReadsCompressedFramesAndSavesThemReadable()
+		{
+			// the uncompressed length, then zlib's compress of Latin1("Compressed Title")
+			byte[] compressed = { 0, 0, 0, 17, 0x78, 0x9c, 0x63, 0x70, 0xce, 0xcf, 0x2d, 0x28, 0x4a, 0x2d, 0x2e, 0x4e,
+				0x4d, 0x51, 0x08, 0xc9, 0x2c, 0xc9, 0x49, 0x05, 0x00, 0x35, 0x25, 0x06, 0x38 };
+			string path = Before(ID3v2(3, 0, Frame("TIT2", 0x80, compressed)));
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal("Compressed Title", info.Title);
+				info.Artist = "Artist";
+				info.SaveMetaData();
+			}
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(new[] { "Artist", "Compressed Title" }, new[] { info.Artist, info.Title });
+			}
+		}
+
+		[Fact]
+		public void SkipsExtendedHeaders()
+		{
+			// version 2.3 counts the bytes after the size field, version 2.4 the whole header
+			byte[] v3 = { 0, 0, 0, 6, 0, 0, 0, 0, 0, 0 }, v4 = { 0, 0, 0, 6, 1, 0 };
+			using (var info = FileInfoFactory.CreateInfo(Before(ID3v2(3, 0x40, v3, Frame("TIT2", 0, Latin1("Three"))))))
+			{
+				Assert.Equal("Three", info.Title);
+			}
+			using (var info = FileInfoFactory.CreateInfo(Before(ID3v2(4, 0x40, v4, Frame("TIT2", 0, Latin1("Four"))))))
+			{
+				Assert.Equal("Four", info.Title);
+			}
+		}
+
+		[Fact]
+		public void ReadsAndSavesVersion22And24Tags()
+		{
+			// version 2.2: 6-byte frame headers, no padding, TT2, TCP (no later counterpart), and TYE
+			// mapped to TDRC
+			byte[] v22 = { 0x54, 0x54, 0x32, 0, 0, 3, 0, 0x54, 0x74, 0x54, 0x43, 0x50, 0, 0, 2, 0, 0x31,
+				0x54, 0x59, 0x45, 0, 0, 5, 0, 0x31, 0x39, 0x39, 0x39 };
+			string path = Before(ID3v2(2, 0, v22));
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(new object[] { "Tt", 1999 }, new object[] { info.Title, info.Year });
+				info.SaveMetaData();
+			}
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(new object[] { "Tt", 1999 }, new object[] { info.Title, info.Year });
+			}
+			// a comment in big-endian UTF-16, description "d", then "comment", each terminated
+			byte[] comment = new byte[] { 2, 0x65, 0x6e, 0x67 }.Concat(Encoding.BigEndianUnicode.GetBytes("d\0comment\0")).ToArray();
+			path = Before(ID3v2(4, 0, Frame("TDRC", 0, Latin1("2005-06-07")), Frame("COMM", 0, comment)));
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(new object[] { "comment", 2005 }, new object[] { info.Comment, info.Year });
+				info.SaveMetaData();
+			}
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal(2005, info.Year);
+				info.Year = 2010;
+				Assert.Equal(2010, info.Year);
+				info.SaveMetaData();
+			}
+			Assert.DoesNotContain("TDRC", Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+		}
+
+		[Fact]
+		public void SaveFailuresReachTheCallerAndLeaveTheFile()
+		{
+			// an empty frame ends reading, so the album after it is not read
+			string path = Before(ID3v2(3, 0, Frame("TIT2", 0, Latin1("Title")), Frame("TPE1", 0), Frame("TALB", 0, Latin1("Album"))));
+			byte[] before = File.ReadAllBytes(path);
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				info.Title = "New";
+				Assert.Throws<IOException>(() => info.SaveMetaData());
+			}
+			Assert.Equal(before, File.ReadAllBytes(path));
+			// a leftover temporary file
+			path = Copy("none.mp3");
+			File.WriteAllText(path + ".mp3cattmp", "");
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				info.Title = "Saved";
+				Assert.Throws<IOException>(() => info.SaveMetaData());
+				File.Delete(path + ".mp3cattmp");
+				info.SaveMetaData();
+			}
+			using (var info = FileInfoFactory.CreateInfo(path))
+			{
+				Assert.Equal("Saved", info.Title);
+			}
+		}
+
+		/// <summary>
+		/// The file is read in blocks of 512 KiB.
+		/// </summary>
+		[Fact]
+		public void FindsTheID3v2TagAcrossBlocksButNotPastTheFirstFrame()
+		{
+			byte[] tag = ID3v2(3, 0, Frame("TIT2", 0, Latin1("Found")));
+			using (var info = FileInfoFactory.CreateInfo(Before(new byte[524288 - 2], tag)))
+			{
+				Assert.Equal("Found", info.Title);
+			}
+			byte[] frame = new byte[524288];
+			new byte[] { 0xff, 0xfb, 0x90, 0x00 }.CopyTo(frame, 0);
+			using (var info = FileInfoFactory.CreateInfo(Before(frame, tag)))
+			{
+				Assert.Equal("", info.Title);
 			}
 		}
 	}

@@ -101,11 +101,11 @@ namespace MetaData.MPEG
             bool tmpCreated = false;
             try
             {
-                // CreateNew throws if a leftover temp file exists. That IOException is swallowed,
-                // and the original file stays untouched.
+                // CreateNew throws if a leftover temp file exists. That IOException reaches the
+                // caller, and the original file stays untouched.
                 outStream = new FileStream(tmpFile, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1048576, FileOptions.SequentialScan);
                 // Set only after this call has created the file, so the finally block never
-                // deletes a file this call did not create.
+                // deletes a file this call did not create, and cleared once the old file is gone.
                 tmpCreated = true;
 
 
@@ -131,8 +131,8 @@ namespace MetaData.MPEG
                 //DELETE THE OLD FILE AND RENAME THE NEW
                 File.Delete(file);
                 // The old file is deleted before the move, because File.Move fails when the target
-                // exists. A failure between the two steps leaves only the temp file, and the
-                // finally block then deletes it.
+                // exists. A failure between the two steps leaves only the temp file, which is kept.
+                tmpCreated = false;
                 File.Move(tmpFile, file);
 
                 // Reopens and rereads the tags so offsets, sizes and the hasV1Tag/hasV2Tag flags
@@ -145,6 +145,13 @@ namespace MetaData.MPEG
             }
             catch (IOException )
             {
+                // The failure reaches the caller; a stream closed on the way is reopened while the
+                // file is there.
+                if (!stream.CanRead && File.Exists(file))
+                {
+                    OpenStream();
+                }
+                throw;
             }
             finally
             {
@@ -318,19 +325,26 @@ namespace MetaData.MPEG
                 {
                     // id_offset carries how many identifier bytes were already matched at the end
                     // of the previous block. FindIdentifier then begins matching at that position
-                    // in the identifier.
+                    // in the identifier, and the match goes on only at byte 0 of this block;
+                    // otherwise the search starts over.
                     int id_index = FindIdentifier(ID3v2.Header.ID, id_offset);
+                    if (id_offset > 0 && id_index != 0)
+                    {
+                        id_offset = 0;
+                        id_index = FindIdentifier(ID3v2.Header.ID, 0);
+                    }
                     end_of_synch = false;
 
                     if (id_index >= 0)
                     {
-                        // The number of bytes from the match to the end of the block. A full
-                        // identifier needs at least ID.Length of them. Otherwise the match is
-                        // partial and continues in the next block.
-                        id_offset = bufferLen - id_index;
+                        // The bytes matched: those carried over, and those from the match to the
+                        // end of the block. A full identifier needs at least ID.Length of them.
+                        // Otherwise the match is partial and continues in the next block.
+                        int carried = id_offset;
+                        id_offset += bufferLen - id_index;
                         if (id_offset >= ID3v2.Header.ID.Length)
                         {
-                            pos += id_index;
+                            pos += id_index - carried;
                             found = true;
                         }
                     }
@@ -341,8 +355,8 @@ namespace MetaData.MPEG
                         // frame sync. A run that ends the block sets end_of_synch instead.
                         while (id_index < bufferLen && (id_index = Array.IndexOf<byte>(buffer, 0xff, id_index)) >= 0)
                         {
-                            //go through all bytes with value 0xff
-                            while (id_index < bufferLen && buffer[id_index++] == 0xff) ;
+                            //go through all bytes with value 0xff, stopping at the byte after them
+                            while (id_index < bufferLen && buffer[id_index] == 0xff) id_index++;
                             if (id_index < bufferLen)
                             {
                                 if (IsEndOfSynch(buffer[id_index]))
@@ -500,9 +514,10 @@ namespace MetaData.MPEG
                 // offset is rebased onto it.
                 if (frameIndex >= bufferLen)
                 {
+                    int blockLen = bufferLen;
                     if (ReadBlock())
                     {
-                        frameIndex -= bufferLen;
+                        frameIndex -= blockLen;
                     }
                 }
                 xing.Load(this, frameIndex);

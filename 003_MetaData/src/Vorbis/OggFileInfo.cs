@@ -202,8 +202,8 @@ namespace MetaData.Vorbis
 						comments[parts[0].ToUpper()] = parts[1];
 					data = new IntPtr(data.ToInt64() + IntPtr.Size); // next comment
 				}
-				vcedit_clear(p);
 			}
+			vcedit_clear(p);
 		}
 		
 		public override void SaveMetaData()

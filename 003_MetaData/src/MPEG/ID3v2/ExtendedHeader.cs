@@ -24,21 +24,20 @@ namespace MetaData.MPEG.ID3v2
         }
 
         /// <summary>
-        /// Reads the 6-byte start of the extended header, then skips the data length stored in it.
-        /// Size then counts the whole header: data plus those 6 bytes.
+        /// Reads the 6-byte start of the extended header, then skips the rest of it. Size counts the
+        /// whole header, those 6 bytes included.
         /// </summary>
         internal void Read(AudioFileInfo file, int version)
         {
             byte[] buffer = file.Buffer;
-            if (!file.ReadBlock(6) && file.BufferLen != 6)
+            if (!file.ReadBlock(6) || file.BufferLen != 6)
             {
                 throw new Exception("Cannot read the ID3v2 extended header!");
             }
 
-            //data length of the extended header
-            size = Utils.DecodeSynchedInt(buffer, 0, 4, version);
-            file.Seek(size, System.IO.SeekOrigin.Current);
-            size += 6;
+            //length of the extended header: v2.3 leaves out its 4 size bytes, v2.4 counts them
+            size = Utils.DecodeSynchedInt(buffer, 0, 4, version) + (version > 3 ? 0u : 4u);
+            file.Seek(size - 6, System.IO.SeekOrigin.Current);
         }
     }
 }

@@ -165,9 +165,10 @@ namespace MetaData.MPEG.ID3v2
 		{
 			MemoryStream mem = null;
 			DeflateStream deflate = null;
-			if (data.Length < 4)
+			if (data.Length < 6)
 				throw (new Exception("Cannot read the ID3v2 frame content!"));
-			// 4 bytes big-endian uncompressed data length
+			// 4 bytes big-endian uncompressed data length, then zlib data: a 2-byte header
+			// before the deflate stream
 			uint length = 
 				((uint)data[0] << 8 * 3) | ((uint)data[1] << 8 * 2) |
 				((uint)data[2] << 8) | data[3];
@@ -175,7 +176,7 @@ namespace MetaData.MPEG.ID3v2
 			var chunk = new byte[4096];
 			try
 			{
-				mem = new MemoryStream(data, 4, data.Length - 4);
+				mem = new MemoryStream(data, 6, data.Length - 6);
 				deflate = new DeflateStream(mem, CompressionMode.Decompress);
 				long remaining = length;
 				int read;
@@ -213,7 +214,8 @@ namespace MetaData.MPEG.ID3v2
 			// frame headers
 			Array.Copy(Utils.EncodeSynchedInt((uint)data.Length, 3), tmp, 4);
 			tmp[4] = (byte) (((int) flags >> 7) & 0xE0);
-			tmp[5] = (byte) ((((int) flags & 0xC) << 4 | ((int) flags & 0x40) >> 1) & 0xE0);
+			// the content is written uncompressed, so the compression flag is dropped
+			tmp[5] = (byte) ((((int) flags & 0x4) << 4 | ((int) flags & 0x40) >> 1) & 0xE0);
 
 			// save to file
 			stream.Write(Encoding.UTF8.GetBytes(id), 0, id.Length);

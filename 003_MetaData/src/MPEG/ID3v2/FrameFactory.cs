@@ -46,12 +46,10 @@ namespace MetaData.MPEG.ID3v2
             v2IDMap["TLA"] = "TLAN";
             v2IDMap["TLE"] = "TLEN";
             v2IDMap["TMT"] = "TMED";
-            v2IDMap["TOA"] = "TOAL";
+            v2IDMap["TOA"] = "TOPE";
             v2IDMap["TOF"] = "TOFN";
             v2IDMap["TOL"] = "TOLY";
             v2IDMap["TOR"] = "TDOR";
-            // TOT and TXT are mapped to the same IDs as TOA and TOL. Those frames are merged into
-            // one list when the tag is read.
             v2IDMap["TOT"] = "TOAL";
             v2IDMap["TP1"] = "TPE1";
             v2IDMap["TP2"] = "TPE2";
@@ -66,7 +64,7 @@ namespace MetaData.MPEG.ID3v2
             v2IDMap["TT1"] = "TIT1";
             v2IDMap["TT2"] = "TIT2";
             v2IDMap["TT3"] = "TIT3";
-            v2IDMap["TXT"] = "TOLY";
+            v2IDMap["TXT"] = "TEXT";
             v2IDMap["TXX"] = "TXXX";
             v2IDMap["TYE"] = "TDRC";
             v2IDMap["UFI"] = "UFID";

@@ -17,6 +17,11 @@ namespace MetaData.MPEG.ID3v2
         /// stripped from the byte right after offset + this size.
         /// </summary>
         uint originalSize;
+        /// <summary>
+        /// The error that ended reading early, if any; Write then refuses, so that a save does not
+        /// drop the frames that were not read.
+        /// </summary>
+        Exception readError;
 
         readonly Dictionary<string, List<Frame>> frames = new Dictionary<string, List<Frame>>();
         readonly Header header = new Header();
@@ -105,9 +110,10 @@ namespace MetaData.MPEG.ID3v2
         {
             get
             {
-                // Version 4 stores the date in TDRC, so only its first 4 characters are parsed as
-                // the year.
-                string v = GetTextValue(header.Version >= 4 ? "TDRC" : "TYER");
+                // Version 4 and the IDs mapped from version 2.2 store the date in TDRC, so only its
+                // first 4 characters are parsed as the year. A tag saved from version 4 keeps its
+                // TDRC frame.
+                string v = GetTextValue(frames.ContainsKey("TDRC") ? "TDRC" : "TYER");
 
                 int r = -1;
                 if (v.Length > 0)
@@ -121,7 +127,9 @@ namespace MetaData.MPEG.ID3v2
             }
             set
             {
-                // Always writes TYER, even in version 4 tags, whose getter reads TDRC.
+                // Always writes TYER, the frame of the version 2.3 tags that Write produces, and
+                // drops a TDRC frame, so the two cannot disagree.
+                frames.Remove("TDRC");
                 SetTextFrame("TYER", value.ToString());
             }
         }
@@ -306,8 +314,8 @@ namespace MetaData.MPEG.ID3v2
         /// </summary>
         internal void Read(AudioFileInfo file)
         {
-            // Any parse error ends reading silently. Frames read so far are kept, and originalSize
-            // keeps whatever value it had already reached.
+            // Any parse error ends reading. Frames read so far are kept, and originalSize keeps
+            // whatever value it had already reached; the error is kept for Write.
             try
             {
                 file.Seek(tagOffset);
@@ -349,9 +357,9 @@ namespace MetaData.MPEG.ID3v2
             
                 ReadFrames(file, residualSize);
             }
-            catch
+            catch (Exception e)
             {
-
+                readError = e;
             }
         }
 
@@ -359,13 +367,15 @@ namespace MetaData.MPEG.ID3v2
         {
             byte[] buffer = file.Buffer;
 
-            // Version 2.2 frame IDs are 3 characters long. Later versions use 4.
+            // Version 2.2 frame IDs are 3 characters long. Later versions use 4. A frame header
+            // (ID, size and, from 2.3 on, flags) takes 6 bytes in 2.2 and 10 later.
             int frameInfoLen = (header.Version > 2) ? 4 : 3;
+            uint frameHeaderLen = (header.Version > 2) ? Frame.HEADER_SIZE : 6u;
 
             FrameFactory frameFactory = FrameFactory.GetInstance();
 
             // Anything shorter than a frame header is padding.
-            while (left >= Header.SIZE)
+            while (left >= frameHeaderLen)
             {
                 //the frame ID is enough to determine the frame type
                 if (!file.ReadBlock(frameInfoLen) || file.BufferLen != frameInfoLen)
@@ -393,14 +403,14 @@ namespace MetaData.MPEG.ID3v2
                     }
                     tmplst.Add(frame);
 
-                    //size of frame header (10) + size of frame data
-                    if (frame.Size > left - Header.SIZE)
+                    //size of frame header + size of frame data
+                    if (frame.Size > left - frameHeaderLen)
                     {
                         left = 0; //frame exceeds the tag
                     }
                     else
                     {
-                        left -= (Header.SIZE + frame.Size);
+                        left -= (frameHeaderLen + frame.Size);
                     }
                 }
             }
@@ -413,6 +423,11 @@ namespace MetaData.MPEG.ID3v2
         /// </summary>
         internal void Write(Stream stream)
         {
+            if (readError != null)
+            {
+                throw new IOException("The ID3v2 tag was not read whole, so it is not rewritten.", readError);
+            }
+
             // The frames are buffered first because the header needs their total size before it
             // can be written.
             MemoryStream framesStream = new MemoryStream();
@@ -449,6 +464,12 @@ namespace MetaData.MPEG.ID3v2
                         {
                             dontSave = true;
                         }
+                    }
+                    else
+                    if (frms.Key.Length != 4)
+                    {
+                        //a version 2.2 ID with no later counterpart has no place in the 2.3 tag
+                        dontSave = true;
                     }
 
 

@@ -68,9 +68,13 @@ namespace MetaData.MPEG.ID3v2.Frames
 				// maintain line feeds
 				strings.Add(e.GetString(buffer, offset, end - offset)
 					.Replace("\r\n", "\n").Replace("\n", "\r\n"));
-				// skip the terminator
+				// skip the terminator: in UTF-16 its two bytes alone, as the next character may
+				// start with a zero byte
 				offset = end;
-				for (; offset < buffer.Length && buffer[offset] == 0; offset++) ;
+				if (encoding == EncodingType.UTF16 || encoding == EncodingType.UTF16BE)
+					offset += 2;
+				else
+					for (; offset < buffer.Length && buffer[offset] == 0; offset++) ;
 			}
 			return strings.ToArray();
 		}
