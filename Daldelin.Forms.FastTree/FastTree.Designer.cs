@@ -44,7 +44,7 @@ namespace Daldelin.Forms.FastTree
 			this.scrollHoriz.Size = new System.Drawing.Size(196, 16);
 			this.scrollHoriz.TabIndex = 1;
 			this.scrollHoriz.ValueChanged += this.scrollHoriz_ValueChanged;
-			this.scrollHoriz.MouseCaptureChanged += this.scrollVert_MouseCaptureChanged;
+			this.scrollHoriz.MouseCaptureChanged += this.scrollBar_MouseCaptureChanged;
 			this.scrollHoriz.KeyPress += this.FastTree_KeyPress;
 			// pnCorner
 			this.pnCorner.BackColor = SystemColors.Control;
@@ -62,7 +62,7 @@ namespace Daldelin.Forms.FastTree
 			this.scrollVert.TabIndex = 2;
 			this.scrollVert.Visible = false;
 			this.scrollVert.ValueChanged += this.scrollVert_ValueChanged;
-			this.scrollVert.MouseCaptureChanged += this.scrollVert_MouseCaptureChanged;
+			this.scrollVert.MouseCaptureChanged += this.scrollBar_MouseCaptureChanged;
 			this.scrollVert.KeyPress += this.FastTree_KeyPress;
 			// treeDisplay
 			this.treeDisplay.BackColor = SystemColors.Window;

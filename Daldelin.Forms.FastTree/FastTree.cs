@@ -11,12 +11,12 @@ namespace Daldelin.Forms.FastTree
 		public event FastTreeEventHandler AfterSelect;
 
 		/// <summary>
-		/// nodeList holds the visible nodes flattened in display order; selectedNode indexes it and
+		/// nodeList holds the visible nodes flattened in display order; selectedIndex indexes it and
 		/// is -1 when the selection is not in it.
 		/// </summary>
 		FastTreeNode[] roots;
 		FastTreeNode[] nodeList;
-		int selectedNode;
+		int selectedIndex;
 
 		int maxRowWidth;
 		DateTime lastKeyPress;
@@ -54,7 +54,7 @@ namespace Daldelin.Forms.FastTree
 			get
 			{
 				// Returns null for -1 or for an index left past the end after the list shrank.
-				return this.nodeList == null || this.selectedNode >= this.nodeList.Length || this.selectedNode < 0 ? null : this.nodeList[this.selectedNode];
+				return this.nodeList == null || this.selectedIndex >= this.nodeList.Length || this.selectedIndex < 0 ? null : this.nodeList[this.selectedIndex];
 			}
 			set { this.SelectNode(value); }
 		}
@@ -64,7 +64,7 @@ namespace Daldelin.Forms.FastTree
 			if (this.nodeList != null && this.nodeList.Length > 0)
 			{
 				// Clamped to the first and last row, so paging past either end stops there.
-				SelectNode(this.nodeList[Math.Max(0, Math.Min(this.selectedNode + delta, this.nodeList.Length - 1))]);
+				SelectNode(this.nodeList[Math.Max(0, Math.Min(this.selectedIndex + delta, this.nodeList.Length - 1))]);
 				MakeSelectedVisible();
 			}
 		}
@@ -75,10 +75,10 @@ namespace Daldelin.Forms.FastTree
 		/// </summary>
 		void MakeSelectedVisible()
 		{
-			if (this.selectedNode < this.scrollVert.Value)
-				this.scrollVert.Value = this.selectedNode;
-			else if (this.selectedNode >= this.scrollVert.Value + this.scrollVert.LargeChange)
-				this.scrollVert.Value = this.selectedNode - this.scrollVert.LargeChange + 1;
+			if (this.selectedIndex < this.scrollVert.Value)
+				this.scrollVert.Value = this.selectedIndex;
+			else if (this.selectedIndex >= this.scrollVert.Value + this.scrollVert.LargeChange)
+				this.scrollVert.Value = this.selectedIndex - this.scrollVert.LargeChange + 1;
 		}
 
 		internal FastTreeNode[] NodeList
@@ -92,7 +92,7 @@ namespace Daldelin.Forms.FastTree
 			var selected = this.SelectedNode;
 			this.InitNodes();
 			if (selected != null)
-				this.selectedNode = Array.IndexOf(this.nodeList, selected);
+				this.selectedIndex = Array.IndexOf(this.nodeList, selected);
 			this.maxRowWidth = 0;
 			this.pnBottom.Visible = false;
 			this.scrollHoriz.Value = 0;
@@ -130,10 +130,10 @@ namespace Daldelin.Forms.FastTree
 
 		internal void SelectNode(FastTreeNode node)
 		{
-			// A null or hidden node leaves selectedNode at -1; AfterSelect still fires, with that
+			// A null or hidden node leaves selectedIndex at -1; AfterSelect still fires, with that
 			// node.
 			if (this.nodeList != null)
-				this.selectedNode = Array.IndexOf(this.nodeList, node);
+				this.selectedIndex = Array.IndexOf(this.nodeList, node);
 			if (this.AfterSelect != null)
 				this.AfterSelect(this, new FastTreeEventArgs(node));
 			this.treeDisplay.Invalidate();
@@ -257,7 +257,7 @@ namespace Daldelin.Forms.FastTree
 		/// <summary>
 		/// Returns focus to the tree after a scroll bar is used so keys keep reaching it.
 		/// </summary>
-		void scrollVert_MouseCaptureChanged(object sender, EventArgs e)
+		void scrollBar_MouseCaptureChanged(object sender, EventArgs e)
 		{
 			this.Focus();
 		}

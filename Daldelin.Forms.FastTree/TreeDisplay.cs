@@ -23,17 +23,17 @@ namespace Daldelin.Forms.FastTree
 
 		public TreeDisplay()
 		{
-			var a = Assembly.GetExecutingAssembly();
+			var assembly = Assembly.GetExecutingAssembly();
 			this.InitializeComponent();
 			this.linesPen = new Pen(Color.Silver, 1);
 			this.linesPen.DashStyle = DashStyle.Dot;
 			// Both are copied, since an image read from a stream needs that stream open for its
 			// lifetime.
-			using (var img = a.GetManifestResourceStream("Daldelin.Forms.FastTree.Resources.plus.bmp"))
-			using (var loaded = Image.FromStream(img))
+			using (var stream = assembly.GetManifestResourceStream("Daldelin.Forms.FastTree.Resources.plus.bmp"))
+			using (var loaded = Image.FromStream(stream))
 				this.imgPlus = new Bitmap(loaded);
-			using (var img = a.GetManifestResourceStream("Daldelin.Forms.FastTree.Resources.minus.bmp"))
-			using (var loaded = Image.FromStream(img))
+			using (var stream = assembly.GetManifestResourceStream("Daldelin.Forms.FastTree.Resources.minus.bmp"))
+			using (var loaded = Image.FromStream(stream))
 				this.imgMinus = new Bitmap(loaded);
 			this.SetStyle(ControlStyles.AllPaintingInWmPaint, true);
 			this.SetStyle(ControlStyles.UserPaint, true);
@@ -228,7 +228,7 @@ namespace Daldelin.Forms.FastTree
 			int middle = y + (rowHeight / 2);
 			// A full row when joined above and below, otherwise half: from the top to the middle,
 			// or from the middle down on the first row.
-			int downLen = lineUp && lineDown != false ? rowHeight : rowHeight / 2;
+			int downLen = lineUp && lineDown ? rowHeight : rowHeight / 2;
 			var top = lineUp ? y : middle;
 			g.DrawLine(this.linesPen, x, top, x, top + downLen);
 			g.DrawLine(this.linesPen, x, middle, x + (IMG_WIDTH / 2), middle);
@@ -238,7 +238,7 @@ namespace Daldelin.Forms.FastTree
 				// row but the last.
 				for (int i = 1; i < node.Depth; i++)
 				{
-					x -= 16;
+					x -= IMG_WIDTH;
 					g.DrawLine(this.linesPen, x, top, x, top + rowHeight);
 				}
 			}
