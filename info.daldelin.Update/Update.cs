@@ -104,53 +104,53 @@ namespace info.daldelin.Update
 
 		int GetLastMOTD()
 		{
-			RegistryKey localMachine = Registry.CurrentUser;
+			RegistryKey currentUser = Registry.CurrentUser;
 			RegistryKey key = null;
 			// -1 when nothing is stored, so a first message with ID 0 is still shown.
 			int id = -1;
 			
 			try {
-				key = localMachine.OpenSubKey(keyName);
+				key = currentUser.OpenSubKey(keyName);
 				if (key != null)
 					id = Convert.ToInt32(key.GetValue("LastMOTD", -1));
 			}
 			finally {
 				if (key != null) key.Close();
-				localMachine.Close();
+				currentUser.Close();
 			}
 			return id;
 		}
 		
 		public void Enable(bool enable)
 		{
-			RegistryKey localMachine = Registry.CurrentUser;
+			RegistryKey currentUser = Registry.CurrentUser;
 			RegistryKey key = null;
 			
 			try {
-				key = localMachine.CreateSubKey(keyName);
+				key = currentUser.CreateSubKey(keyName);
 				key.SetValue("Enabled", enable);
 			}
 			finally {
 				if (key != null) key.Close();
-				localMachine.Close();
+				currentUser.Close();
 			}
 		}
 		
 		public bool IsEnabled()
 		{
-			RegistryKey localMachine = Registry.CurrentUser;
+			RegistryKey currentUser = Registry.CurrentUser;
 			RegistryKey key = null;
 			// Defaults to enabled when the key or value is missing.
 			bool enabled = true;
 			
 			try {
-				key = localMachine.OpenSubKey(keyName);
+				key = currentUser.OpenSubKey(keyName);
 				if (key != null)
 					enabled = Convert.ToBoolean(key.GetValue("Enabled", true));
 			}
 			finally {
 				if (key != null) key.Close();
-				localMachine.Close();
+				currentUser.Close();
 			}
 			return enabled;
 		}
@@ -236,17 +236,17 @@ namespace info.daldelin.Update
 		
 		void SetLastMOTD(UpdateInfo info)
 		{
-			RegistryKey localMachine = Registry.CurrentUser;
+			RegistryKey currentUser = Registry.CurrentUser;
 			RegistryKey key = null;
 
 			try {
 				lastmotd = info.MOTDID;
-				key = localMachine.CreateSubKey(keyName);
+				key = currentUser.CreateSubKey(keyName);
 				key.SetValue("LastMOTD", info.MOTDID);
 			}
 			finally {
 				if (key != null) key.Close();
-				localMachine.Close();
+				currentUser.Close();
 			}
 		}
 		
@@ -254,7 +254,6 @@ namespace info.daldelin.Update
 		{
 			int val;
 			string[] verarr;
-			string ver;
 			
 			if (line.ToUpper() == "ENDUPDATE") {
 				state = ParseState.IDLE;
@@ -262,8 +261,7 @@ namespace info.daldelin.Update
 			}
 			
 			if (line.Length >= 9 && line.Substring(0, 7).ToUpper() == "VERSION") {
-				ver = line.Substring(8);
-				verarr = ver.Split('.');
+				verarr = line.Substring(8).Split('.');
 				if (verarr.Length > 0 && Int32.TryParse(verarr[0], out val))
 					info.Version = val;
 				if (verarr.Length > 1 && Int32.TryParse(verarr[1], out val))
@@ -303,12 +301,12 @@ namespace info.daldelin.Update
 		
 		bool CheckIgnore(UpdateInfo info)
 		{
-			RegistryKey localMachine = Registry.CurrentUser;
+			RegistryKey currentUser = Registry.CurrentUser;
 			RegistryKey key = null;
 			bool update = true;
 			
 			try {
-				key = localMachine.OpenSubKey(keyName);
+				key = currentUser.OpenSubKey(keyName);
 				if (key != null) {
 					int ignoreVersion = Convert.ToInt32(key.GetValue("IgnoreVersion", 0));
 					int ignoreRevision = Convert.ToInt32(key.GetValue("IgnoreRevision", 0));
@@ -322,7 +320,7 @@ namespace info.daldelin.Update
 			}
 			finally {
 				if (key != null) key.Close();
-				localMachine.Close();
+				currentUser.Close();
 			}
 			return update;
 		}

@@ -76,10 +76,10 @@ namespace info.daldelin.Update
 		{
 			// Records the offered version as ignored; CheckIgnore later hides offers that do not
 			// pass its comparison against these four values.
-			RegistryKey localMachine = Registry.CurrentUser;
+			RegistryKey currentUser = Registry.CurrentUser;
 			RegistryKey key = null;
 			try {
-				key = localMachine.CreateSubKey(global::info.daldelin.Update.Update.GetKeyName(data));
+				key = currentUser.CreateSubKey(global::info.daldelin.Update.Update.GetKeyName(data));
 				key.SetValue("IgnoreVersion", info.Version);
 				key.SetValue("IgnoreRevision", info.Revision);
 				key.SetValue("IgnoreRelease", info.Release);
@@ -87,7 +87,7 @@ namespace info.daldelin.Update
 			}
 			finally {
 				if (key != null) key.Close();
-				localMachine.Close();
+				currentUser.Close();
 			}
 			Close();
 		}
