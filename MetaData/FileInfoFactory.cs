@@ -11,7 +11,7 @@ namespace MetaData
     {
         private static FileInfoFactory instance;
 
-        #region Instantiaton
+        #region Instantiation
         private FileInfoFactory()
         {
         }

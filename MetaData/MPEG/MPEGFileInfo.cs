@@ -419,7 +419,7 @@ namespace MetaData.MPEG
                     found = true;
                     // Stops at the buffer end, so a prefix of the identifier at the tail is
                     // reported as a match.
-                    while (i < bufferLen && ++idOffset < id.Length && found != false)
+                    while (i < bufferLen && ++idOffset < id.Length && found)
                     {
                         if (id[idOffset] != buffer[i++])
                         {
@@ -552,23 +552,22 @@ namespace MetaData.MPEG
             int rate;
             if (xing.IsValid)
             {
-                // Holds bytes per frame, not frames per second, despite its name.
-                float fps;
+                float bytesPerFrame;
                 float frames = GetNumberOfFrames(header, xing);
                 if (frames != 0)
                 {
-                    fps = fileSize / frames;
+                    bytesPerFrame = fileSize / frames;
                 }
                 else
                 {
-                    fps = 0.0f;
+                    bytesPerFrame = 0.0f;
                 }
 
                 // Inverts frame length = coefficient * bitrate * 1000 / frequency, with
                 // coefficient 12, 144, or 72 for the half-length Layer III frames of MPEG 2 and
                 // 2.5. For example, 417 bytes per frame at 44100 Hz with 144 gives
                 // 417*44100/144000 = 127.
-                rate = (int)(fps * header.Frequency / (1000.0 *
+                rate = (int)(bytesPerFrame * header.Frequency / (1000.0 *
                     (header.LayerIndex == 0x3 ? 12.0 : header.LayerIndex == 0x1 && header.VersionIndex != 0x3 ? 72.0 : 144.0)));
 
             }

@@ -225,7 +225,7 @@ namespace MetaData.MPEG
         #endregion
 
         #region Copyright
-        internal bool Coprighted
+        internal bool Copyrighted
         {
             get
             {
@@ -235,7 +235,7 @@ namespace MetaData.MPEG
         #endregion
 
         #region Original
-        internal bool Orginal
+        internal bool Original
         {
             get
             {

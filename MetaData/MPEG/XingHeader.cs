@@ -40,13 +40,13 @@ namespace MetaData.MPEG
 			byte[] data = new byte[3 * 4];
 			bool result = false;
 
-			if (offset + 12 < file.BufferLen)
-				Array.Copy(file.Buffer, offset, data, 0, 12);
+			if (offset + data.Length < file.BufferLen)
+				Array.Copy(file.Buffer, offset, data, 0, data.Length);
 			else {
 				int boundary = file.BufferLen - offset;
 				Array.Copy(file.Buffer, offset, data, 0, boundary);
 				file.ReadBlock();
-				Array.Copy(file.Buffer, 0, data, boundary, 12 - boundary);
+				Array.Copy(file.Buffer, 0, data, boundary, data.Length - boundary);
 			}
 			if (Encoding.ASCII.GetString(data, 0, 4) == "Xing") {
 				int flags = GetInt(data, 4);

@@ -174,14 +174,14 @@ namespace MetaData.Vorbis
 		private void ReadMetaData()
 		{
 			// open via library
-			var p = vcedit_new_state();
+			var state = vcedit_new_state();
 			comments.Clear();
-			if (vcedit_open(p, file) >= 0) {
-				var vc = (vorbis_comment)Marshal.PtrToStructure(vcedit_comments(p), typeof(vorbis_comment));
+			if (vcedit_open(state, file) >= 0) {
+				var vc = (vorbis_comment)Marshal.PtrToStructure(vcedit_comments(state), typeof(vorbis_comment));
 
 				// get vorbis data for bitrate
-				var s = (vorbis_state)Marshal.PtrToStructure(p, typeof(vorbis_state));
-				var vi = (vorbis_info)Marshal.PtrToStructure(s.vi, typeof(vorbis_info));
+				var stateData = (vorbis_state)Marshal.PtrToStructure(state, typeof(vorbis_state));
+				var vi = (vorbis_info)Marshal.PtrToStructure(stateData.vi, typeof(vorbis_info));
 
 				// get all the comments
 				var data = vc.user_comments;
@@ -196,25 +196,25 @@ namespace MetaData.Vorbis
 				for (int i = 0; i < vc.comments; i++) {
 					var bytes = new byte[Marshal.ReadInt32(vc.comment_lengths, i * 4)];
 					Marshal.Copy(Marshal.ReadIntPtr(data), bytes, 0, bytes.Length);
-					var s1 = Encoding.UTF8.GetString(bytes);
-					var parts = s1.Split(new[] { '=' }, 2);
+					var comment = Encoding.UTF8.GetString(bytes);
+					var parts = comment.Split(new[] { '=' }, 2);
 					if (parts.Length == 2)
 						comments[parts[0].ToUpper()] = parts[1];
 					data = new IntPtr(data.ToInt64() + IntPtr.Size); // next comment
 				}
 			}
-			vcedit_clear(p);
+			vcedit_clear(state);
 		}
 		
 		public override void SaveMetaData()
 		{
 			var saved = false;
-			var p = vcedit_new_state();
+			var state = vcedit_new_state();
 			string tmpFile = file + "._tmp";
-			if (vcedit_open(p, file) >= 0)
+			if (vcedit_open(state, file) >= 0)
 			{
 				// set new comments
-				var cmt = vcedit_comments(p);
+				var cmt = vcedit_comments(state);
 				vorbis_comment_clear(cmt);   // new comments
 				foreach (var kvp in comments) {
 					// store as UTF-8
@@ -224,9 +224,9 @@ namespace MetaData.Vorbis
 					Array.Copy(data, zdata, data.Length);
 					vorbis_comment_add_tag(cmt, kvp.Key, zdata);
 				}
-				saved = vcedit_write(p, tmpFile) >= 0;
+				saved = vcedit_write(state, tmpFile) >= 0;
 			}
-			vcedit_clear(p);
+			vcedit_clear(state);
 			if (saved)
 			{
 				File.Delete(file);
@@ -236,15 +236,15 @@ namespace MetaData.Vorbis
 
 		public override void StripMetaData()
 		{
-			var p = vcedit_new_state();
+			var state = vcedit_new_state();
 			string tmpFile = file + "._tmp";
 			bool saved = false;
-			if (vcedit_open(p, file) >= 0)
+			if (vcedit_open(state, file) >= 0)
 			{
-				vorbis_comment_clear(vcedit_comments(p));
-				saved = vcedit_write(p, tmpFile) >= 0;
+				vorbis_comment_clear(vcedit_comments(state));
+				saved = vcedit_write(state, tmpFile) >= 0;
 			}
-			vcedit_clear(p);
+			vcedit_clear(state);
 			if (saved)
 			{
 				File.Delete(file);

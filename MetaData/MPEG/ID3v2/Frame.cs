@@ -212,7 +212,7 @@ namespace MetaData.MPEG.ID3v2
 			WriteContent(data);
 
 			// frame headers
-			Array.Copy(Utils.EncodeSynchedInt((uint)data.Length, 3), tmp, 4);
+			Array.Copy(Utils.EncodeSynchedInt((uint)data.Length, Header.OUTPUT_VERSION), tmp, 4);
 			tmp[4] = (byte) (((int) flags >> 7) & 0xE0);
 			// the content is written uncompressed, so the compression flag is dropped
 			tmp[5] = (byte) ((((int) flags & 0x4) << 4 | ((int) flags & 0x40) >> 1) & 0xE0);

@@ -103,20 +103,20 @@ namespace MetaData.MPEG.ID3v2
         /// <returns>
         /// Frame 
         /// </returns>
-        internal Frame CreateFrame(string p)
+        internal Frame CreateFrame(string id)
         {
             // map version 2.2 frame ids
-            if (p.Length == 3 && v2IDMap.ContainsKey(p))
+            if (id.Length == 3 && v2IDMap.ContainsKey(id))
             {
-                p = v2IDMap[p];
+                id = v2IDMap[id];
             }
 
             Frame frame;
             // Every ID starting with "T" is treated as text, and TXXX gets its own
             // description-aware type.
-            if (p.StartsWith("T"))
+            if (id.StartsWith("T"))
             {
-                if (p.Equals("TXXX"))
+                if (id.Equals("TXXX"))
                 {
                     //user defined text
                     frame = new Frames.UserTextInformation();
@@ -130,7 +130,7 @@ namespace MetaData.MPEG.ID3v2
 
             else
             {
-                switch (p)
+                switch (id)
                 {
 
                     case "COMM":
@@ -156,7 +156,7 @@ namespace MetaData.MPEG.ID3v2
             }
 
 
-            frame.ID = p;
+            frame.ID = id;
             return frame;
         }
     }

@@ -52,7 +52,7 @@ namespace MetaData.MPEG.ID3v2
 
 		#region Fields (4)
 
-		internal const int SIZE = 10; // 10 = constant
+		internal const int SIZE = 10;
 		internal static byte[] ID = { (byte)'I', (byte)'D', (byte)'3' };
 		internal const int OUTPUT_VERSION = 3; // 2.3.0
 
@@ -72,7 +72,7 @@ namespace MetaData.MPEG.ID3v2
 			get {
 				var result = Header.SIZE + size;
 				if ((flags & Flags.FOOTER) != 0)
-					result += 10;
+					result += Footer.SIZE;
 				return result;
 			}
 		}
@@ -81,7 +81,7 @@ namespace MetaData.MPEG.ID3v2
 			get { return version; }
 		}
 
-		internal bool HasExtendeadHeader {
+		internal bool HasExtendedHeader {
 			 get {
 				 return version > 2 && (flags & Flags.EXT_HEADER) != 0;
 			 }
@@ -93,7 +93,7 @@ namespace MetaData.MPEG.ID3v2
 		internal bool IsCompressed {
 			 get {
 				// no flag for v2.3.0 or greater
-				 return version == 2 && (flags & Flags.EXT_HEADER) != 0;
+				 return version == 2 && (flags & Flags.COMPRESSION) != 0;
 			 }
 		}
 

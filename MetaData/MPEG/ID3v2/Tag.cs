@@ -335,7 +335,7 @@ namespace MetaData.MPEG.ID3v2
                 //residualSize is the size of frame+padding part of the tag
                 uint residualSize = originalSize - Header.SIZE;
 
-                if (header.HasExtendeadHeader)
+                if (header.HasExtendedHeader)
                 {
                     ExtendedHeader xh = new ExtendedHeader();
                     xh.Read(file, header.Version);

@@ -96,15 +96,15 @@ namespace MetaData.MPEG.ID3v2.Frames
 		protected override void ReadContent(AudioFileInfo file)
 		{
 			byte[] data = ReadData(file);
-			var content = DecodeStrings((EncodingType)data[0], data, 1);
-			if (content.Length > 0)
-				this.content = content[0];
+			var strings = DecodeStrings((EncodingType)data[0], data, 1);
+			if (strings.Length > 0)
+				this.content = strings[0];
 		}
 
 		protected static void WriteEncodedStrings(Stream stream, string[] strings)
 		{
 			// save the content
-			var writer = Encoding.Unicode;
+			var encoding = Encoding.Unicode;
 			bool second = false;
 			foreach (string s in strings)
 			{
@@ -113,11 +113,11 @@ namespace MetaData.MPEG.ID3v2.Frames
 					stream.WriteByte(0);
 				}
 				// encoding 1 is UTF-16 with a byte order mark before each string
-				var bom = writer.GetPreamble();
+				var bom = encoding.GetPreamble();
 				stream.Write(bom, 0, bom.Length);
 				if (s != null)
 				{
-					var bdata = writer.GetBytes(s.Replace("\r\n", "\n"));
+					var bdata = encoding.GetBytes(s.Replace("\r\n", "\n"));
 					stream.Write(bdata, 0, bdata.Length);
 				}
 				second = true;
