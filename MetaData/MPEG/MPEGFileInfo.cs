@@ -84,6 +84,15 @@ namespace MetaData.MPEG
             get { return hasV2Tag ? id3v2Tag.Lyrics : ""; }
             set { id3v2Tag.Lyrics = value; }
         }
+
+        /// <summary>
+        /// Where the audio starts: right after the ID3v2 tag and any bytes in front of it, or at
+        /// byte 0 without a tag.
+        /// </summary>
+        private long AudioOffset
+        {
+            get { return hasV2Tag ? id3v2Offset + id3v2Tag.OriginalSize : 0; }
+        }
         #region Writing metadata
         public override void SaveMetaData()
         {
@@ -175,9 +184,7 @@ namespace MetaData.MPEG
         /// </summary>
         private void CopyAudioData(Stream outStream)
         {
-            // Skips the old ID3v2 tag including any bytes in front of it (id3v2Offset). Without a
-            // tag, the copy starts at byte 0.
-            Seek(hasV2Tag ? id3v2Offset + id3v2Tag.OriginalSize : 0);
+            Seek(AudioOffset);
             while (ReadBlock())
             {
                 outStream.Write(buffer, 0, bufferLen);
@@ -237,7 +244,7 @@ namespace MetaData.MPEG
             long outPos = 0;
             // Also removes any data in front of the tag, since everything before id3v2Offset +
             // OriginalSize is dropped.
-            long inPos = id3v2Offset + id3v2Tag.OriginalSize;
+            long inPos = AudioOffset;
 
             Seek(inPos);
 
@@ -468,7 +475,7 @@ namespace MetaData.MPEG
             int frameIndex = 0;
             SavePos();
             // Text frames hold bytes such as the UTF-16 mark FF FE that pass for a frame header.
-            Seek(hasV2Tag ? id3v2Offset + id3v2Tag.OriginalSize : 0);
+            Seek(AudioOffset);
 
             while (!header.IsValid() && ReadBlock())
             {
